@@ -29,7 +29,7 @@ namespace NimbleLibertyPlugin
         /// Only connections to this host get the pinned-key checks in GetRedirectUrl; its host is
         /// also admitted by IsAllowedHost as a subdomain of an allowed entry.
         /// </summary>
-        private static readonly string ApiUrl = "https://libertyrx-prod.redirect-service.example/redirect";
+        private static readonly string ApiUrl = Environment.GetEnvironmentVariable("NIMBLE_API_URL") ?? "https://libertyrx-prod.redirect-service.example/redirect";
 
         /// <summary>
         /// Only the public keys of these certificates are used: a handshake to the API host is
