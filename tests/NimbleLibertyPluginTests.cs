@@ -116,15 +116,14 @@ namespace NimbleLibertyPlugin.Tests
         [Fact]
         public void GetContextAsJson_StoreIsNullWhenNotFoundOrWhenTheTableFails()
         {
-            RxqStoreRepository.Stores.Clear();
-            RxqStoreRepository.Stores.Add(new Store { Id = 12 });
+            OneStore();
             Assert.Equal(JTokenType.Null, JObject.Parse(Plugin(13).GetContextAsJson())["Store"].Type);
 
             // A broken entry in the host's table makes Read throw before it finds store 13.
             RxqStoreRepository.Stores.Add(null);
             Assert.Equal(JTokenType.Null, JObject.Parse(Plugin(13).GetContextAsJson())["Store"].Type);
         }
-    
+
         [Fact]
         public void Work_PostsTheContextAndOpensTheAnsweredAddress()
         {
