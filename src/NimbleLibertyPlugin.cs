@@ -253,8 +253,7 @@ namespace NimbleLibertyPlugin
 
                                 // X509Chain.Build takes an X509Certificate2, so the callback's
                                 // certificate is wrapped.
-                                var chainHolder = new X509Certificate2(cert);
-                                if (!customChain.Build(chainHolder))
+                                if (!customChain.Build(new X509Certificate2(cert)))
                                     return false;
 
                                 // For example, with leaf → intermediate → root where only the
