@@ -112,7 +112,7 @@ namespace NimbleLibertyPlugin
             }
             catch (Exception ex)
             {
-                Liberty.Plugins.Logger.Log("Error reading Store from RxqStoreRepository", ex);
+                Logger.Log("Error reading Store from RxqStoreRepository", ex);
                 return null;
             }
         }
@@ -352,7 +352,7 @@ namespace NimbleLibertyPlugin
             {
                 // The error is logged before the fallback runs, so it is recorded even if the
                 // fallback then throws.
-                Liberty.Plugins.Logger.Log("Error in Work()", ex);
+                Logger.Log("Error in Work()", ex);
                 Console.WriteLine(ex);
                 // Fallback: open the dashboard directly
                 OpenInBrowser(FallbackUrl);
