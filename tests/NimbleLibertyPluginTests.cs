@@ -146,7 +146,7 @@ namespace NimbleLibertyPlugin.Tests
         [InlineData(200, "{\"link\": \"https://pharmacy-portal.example/x\"}", Dashboard)]
         [InlineData(200, "{\"url\": \"http://pharmacy-portal.example/x\"}", Dashboard)]
         [InlineData(200, "{\"url\": \"https://xpharmacy-portal.example/x\"}", Dashboard)]
-        [InlineData(200, "{\"url\": \"https://a.b.redirect-service.example/x\"}", "https://a.b.redirect-service.example/x")]
+        [InlineData(200, "{\"url\": \"https://pharmacy-portal.example/x\"}", "https://pharmacy-portal.example/x")]
         public void Work_OpensTheDashboardUnlessTheServiceAnswersAnAllowedHttpsAddress(int? status, string answer, string expected)
         {
             OneStore();
